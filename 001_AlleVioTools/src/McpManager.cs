@@ -59,7 +59,7 @@ public sealed partial class McpManager : IToolExecutor, IAsyncDisposable
     public McpServiceHost? GetService(string id) => _services.GetValueOrDefault(id);
 
     public Task<bool> StartAsync(string serviceId, CancellationToken ct = default) =>
-        _services.TryGetValue(serviceId, out var h) ? h.StartAsync(userInitiated: true, ct) : Task.FromResult(false);
+        _services.TryGetValue(serviceId, out var h) ? h.StartAsync(manual: true, ct) : Task.FromResult(false);
 
     public Task StopAsync(string serviceId) =>
         _services.TryGetValue(serviceId, out var h) ? h.StopAsync() : Task.CompletedTask;
@@ -98,6 +98,67 @@ public sealed partial class McpManager : IToolExecutor, IAsyncDisposable
             && Registry.Find(request.ToolId)?.Access == ToolAccess.Read;
         if (!(readsAreQuiet && result.Ok)) Log.Call(request, result);
         return result;
+    }
+
+    /// <summary>Prüft Werkzeug, Dienst und Freigabe, holt nötige Genehmigungen ein und ruft den Dienst
+    /// innerhalb der Zeitgrenze auf. Wirft nicht: jedes Ergebnis ist ein Status.</summary>
+    private async Task<ToolCallResult> CallCoreAsync(ToolCallRequest request, CancellationToken ct)
+    {
+        ToolCallResult Result(ToolCallStatus status, string? error) => new()
+        {
+            CallId = request.CallId, ToolId = request.ToolId, Caller = request.Caller, Status = status, Error = error
+        };
+
+        var tool = Registry.Find(request.ToolId);
+        if (tool is null) return Result(ToolCallStatus.Failed, $"Unbekanntes Werkzeug '{request.ToolId}'.");
+        if (tool.Availability == ToolAvailability.Planned)
+            return Result(ToolCallStatus.Unavailable, $"Werkzeug '{tool.ToolId}' ist geplant und noch nicht verfügbar.");
+        var service = GetService(tool.ServiceId);
+        if (tool.Availability != ToolAvailability.Available || service?.State != ServiceState.Running)
+            return Result(ToolCallStatus.Unavailable, $"Dienst '{tool.ServiceId}' läuft nicht.");
+
+        var decision = Permissions.Check(request.Caller, tool, request.Arguments!);
+        if (!decision.Allowed) return Result(ToolCallStatus.Denied, decision.Reason);
+
+        var timeout = request.Timeout ?? EffectiveTimeout(tool, request.Arguments);
+        // Registered before the approval, so CancelCall also reaches a call that still waits for it.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _active[request.CallId] = (request, cts);
+        try
+        {
+            if (decision.NeedsApproval)
+            {
+                var handler = Permissions.ApprovalHandler;
+                if (handler is null || !await handler(new ApprovalRequest(request.Caller, tool, request.Arguments, request.CallId), cts.Token).ConfigureAwait(false))
+                    return Result(ToolCallStatus.Denied, $"Aufruf von '{tool.ToolId}' wurde nicht genehmigt.");
+            }
+            // The time limit starts after the approval, so a slow answer does not use it up.
+            cts.CancelAfter(timeout);
+            Registry.BeginCall(tool.ToolId);
+            try
+            {
+                var res = await service.CallToolAsync(tool.ProtocolName, request.Arguments, cts.Token).ConfigureAwait(false);
+                var text = TextOf(res);
+                return Result(res.IsError == true ? ToolCallStatus.Failed : ToolCallStatus.Success, res.IsError == true ? text : null)
+                    with { Text = text, StructuredContent = res.StructuredContent };
+            }
+            finally { Registry.EndCall(tool.ToolId); }
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
+        {
+            return ct.IsCancellationRequested || _cancelledByRequest.ContainsKey(request.CallId)
+                ? Result(ToolCallStatus.Cancelled, "Aufruf abgebrochen.")
+                : Result(ToolCallStatus.TimedOut, $"Zeitüberschreitung nach {timeout.TotalSeconds:0} s.");
+        }
+        catch (Exception ex)
+        {
+            return Result(ex is ServiceUnavailableException ? ToolCallStatus.Unavailable : ToolCallStatus.Failed, ex.Message);
+        }
+        finally
+        {
+            _active.TryRemove(request.CallId, out _);
+            _cancelledByRequest.TryRemove(request.CallId, out _);
+        }
     }
 
     /// <summary>

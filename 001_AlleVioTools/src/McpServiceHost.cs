@@ -4,6 +4,8 @@ using ModelContextProtocol.Protocol;
 
 namespace AlleVio.Tools;
 
+public enum ServiceState { Stopped, Starting, Running, Restarting, Faulted }
+
 /// <summary>
 /// Registrierung eines Backend-Dienstes (MCP-Server, kommuniziert per stdio).
 /// </summary>

@@ -95,7 +95,7 @@ public sealed partial class ToolEventLog
     /// <summary>
     /// Group 1 keeps the key and any opening quote, so only the value is replaced.
     /// </summary>
-    [GeneratedRegex(@"((?:api[_-]?key|token|secret|password|passwd|pwd|authorization)\s*[=:]\s*['""]?)[^\s'"";]+", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"((?:api[_-]?key|token|secret|password|passwd|pwd|authorization)['""]?\s*[=:]\s*['""]?)[^\s'"";]+", RegexOptions.IgnoreCase)]
     private static partial Regex SecretPattern();
 
     [GeneratedRegex(@"Bearer\s+[A-Za-z0-9._\-]+", RegexOptions.IgnoreCase)]

@@ -105,7 +105,7 @@ public sealed class ToolPermissionPolicy
     {
         // A user caller returns true here, so Check never denies a user on grants and skips the
         // working-folder test for users.
-        if (caller.Kind == ToolCallerKind.User) return true; // der Benutzer ist die Grenze; der Mensch kann sich selbst nichts verweigern
+        if (caller.Kind == CallerKind.User) return true; // der Benutzer ist die Grenze; der Mensch kann sich selbst nichts verweigern
         lock (_lock)
         {
             // Grants only add up: default, configured, agent and session sets are ORed, so no set
@@ -127,7 +127,7 @@ public sealed class ToolPermissionPolicy
         if (!IsGranted(caller, tool.ToolId)) return PermissionDecision.Deny($"Agent '{caller.AgentId}' hat keine Berechtigung für '{tool.ToolId}'.");
 
         // 2) Benutzeraufrufe sind immer erlaubt.
-        if (caller.Kind == ToolCallerKind.User) return PermissionDecision.Allow;
+        if (caller.Kind == CallerKind.User) return PermissionDecision.Allow;
 
         // 3) Wenn Arbeitspfad vorgegeben, darf er nie außerhalb erlaubter Bereiche liegen.
         if (args.TryGetValue(WorkingDirectoryArgument, out var raw))

@@ -5,6 +5,17 @@ using System.Text.Json;
 
 namespace AlleVio.Tools;
 
+/// <summary>Wann ein Agentenaufruf eine Genehmigung braucht.</summary>
+public enum ApprovalMode
+{
+    /// <summary>Nur gefährliche Werkzeuge.</summary>
+    AskDangerous,
+    /// <summary>Alles außer Lesezugriffen.</summary>
+    AskAllChanges,
+    /// <summary>Nie.</summary>
+    Automatic
+}
+
 /// <summary>
 /// Serialisierbare Werkzeug-Richtlinie der IDE (Arbeit in vom Benutzer genehmigten Arbeitsverzeichnissen).
 /// Zugriffsrechte werden nach Agent-Kennung vergeben (".*" als Präfix-Platzhalter, "*" für alle).

@@ -2,9 +2,28 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace AlleVio.Tools
 {
+    /// <summary>How much a tool may change: Read leaves everything as it is.</summary>
+    public enum ToolAccess { Read, Write, Dangerous }
+
+    /// <summary>Available: its service runs; Unavailable: its service is down; Planned: not built yet.</summary>
+    public enum ToolAvailability { Available, Unavailable, Planned }
+
+    public enum CallerKind { User, Agent }
+
+    public enum ToolCallStatus { Success, Failed, Denied, Unavailable, TimedOut, Cancelled }
+
+    /// <summary>What a caller needs to find and run tools.</summary>
+    public interface IToolExecutor
+    {
+        IReadOnlyList<ToolDescriptor> DiscoverTools(ToolCaller caller);
+        Task<ToolCallResult> CallAsync(ToolCallRequest request, CancellationToken ct = default);
+        bool CancelCall(string callId, ToolCaller requester);
+    }
+
     /// <summary>Static descriptor of a tool (name, schemas, metadata).</summary>
     public sealed record ToolDescriptor
     {
