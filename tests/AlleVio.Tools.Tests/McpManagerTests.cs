@@ -102,11 +102,14 @@ public class McpManagerTests : IAsyncLifetime
     public async Task TimeLimitsEndTheCommand()
     {
         await StartTerminalAsync();
-        var byArgument = await RunAsync("echo before; sleep 20", timeoutSeconds: 1);
+        var byArgument = await RunAsync("echo before; sleep 2; touch late1", timeoutSeconds: 1);
         Assert.Equal("TimedOut", State(byArgument));
         Assert.Contains("before", byArgument.Text);
-        var byRequest = await RunAsync("sleep 20", timeout: TimeSpan.FromSeconds(1));
+        var byRequest = await RunAsync("sleep 2; touch late2", timeout: TimeSpan.FromSeconds(1));
         Assert.Equal(ToolCallStatus.TimedOut, byRequest.Status);
+        // The server killed both commands, so neither reaches its end.
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        Assert.Empty(Directory.GetFiles(_root, "late*"));
     }
 
     [Fact]
