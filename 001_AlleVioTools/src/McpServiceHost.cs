@@ -161,6 +161,7 @@ public sealed class McpServiceHost : IAsyncDisposable
         // Each start gets a new generation; a watcher whose generation no longer matches belongs
         // to a replaced client and must exit quietly.
         int generation = ++_generation;
+        McpClient? client = null;
         try
         {
             var transport = new StdioClientTransport(new StdioClientTransportOptions
@@ -178,7 +179,7 @@ public sealed class McpServiceHost : IAsyncDisposable
             using var initCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             initCts.CancelAfter(Definition.InitializationTimeout);
 
-            var client = await McpClient.CreateAsync(transport, new McpClientOptions
+            client = await McpClient.CreateAsync(transport, new McpClientOptions
             {
                 ClientInfo = new Implementation { Name = "ide-frontend", Version = "1.0.0" },
                 InitializationTimeout = Definition.InitializationTimeout,
@@ -201,9 +202,14 @@ public sealed class McpServiceHost : IAsyncDisposable
             _ = WatchAsync(client, generation);   // Absturz-Überwachung
             return true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        catch (Exception ex)
         {
+            // A client created before the failure is not published yet; it is disposed here too, so
+            // its process ends.
+            _client ??= client;
             await DisposeClientAsync().ConfigureAwait(false);
+            // The caller's own cancellation leaves the service stopped and reaches the caller.
+            if (ex is OperationCanceledException && ct.IsCancellationRequested) { SetState(ServiceState.Stopped); throw; }
             Fail($"Start fehlgeschlagen: {ex.GetType().Name}: {ex.Message}");
             return false;
         }

@@ -133,10 +133,11 @@ public sealed partial class ToolPolicyConfig
     public static bool IsUnder(string fullPath, IEnumerable<string> roots) =>
         roots.Any(root =>
         {
-            // Appending the separator stops "C:\work" from counting "C:\work2" as below it.
+            // Appending the separator stops "C:\work" from counting "C:\work2" as below it; a root such
+            // as "C:\" or "/" keeps its own separator and gets no second one.
             var r = Path.TrimEndingDirectorySeparator(root);
             return fullPath.Equals(r, StringComparison.OrdinalIgnoreCase)
-                || fullPath.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                || fullPath.StartsWith(Path.EndsInDirectorySeparator(r) ? r : r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         });
 
     /// <summary>

@@ -14,8 +14,8 @@ public sealed class ToolRegistry
 
     public ToolRegistry()
     {
-        // Planned tools are added first and SyncService never removes them, so they stay listed
-        // even when a service reports the same id.
+        // Planned tools are added first. A service that reports the same id replaces the entry
+        // while it does; once it stops reporting it, SyncService puts the planned entry back.
         foreach (var t in PlannedTools.All) _tools[t.ToolId] = t;
     }
 
@@ -54,11 +54,13 @@ public sealed class ToolRegistry
                 Timeout = service.DefaultToolTimeout,
             };
         }
-        // Only this service's non-planned tools that it no longer reports are removed; a copy is
-        // taken before removing.
+        // Only this service's non-planned tools that it no longer reports are removed, or turned
+        // back into their planned entry; a copy is taken before removing.
         foreach (var t in _tools.Values.Where(t => t.ServiceId == service.Id && t.Availability != ToolAvailability.Planned && !ids.Contains(t.ToolId)).ToList())
         {
-            _tools.TryRemove(t.ToolId, out _);
+            var planned = PlannedTools.All.FirstOrDefault(p => p.ToolId.Equals(t.ToolId, StringComparison.OrdinalIgnoreCase));
+            if (planned is not null) _tools[t.ToolId] = planned;
+            else _tools.TryRemove(t.ToolId, out _);
         }
         Changed?.Invoke();
     }

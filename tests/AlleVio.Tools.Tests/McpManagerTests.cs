@@ -71,6 +71,15 @@ public class McpManagerTests : IAsyncLifetime
         var host = _manager.GetService(McpServiceCatalog.TerminalId)!;
         Assert.Equal(ServiceState.Faulted, host.State);
         Assert.Contains(host.Definition.Command, host.LastError);
+
+        // A server that answers the handshake but never lists its tools is let go with the failed start:
+        // its input closes, so it stops waiting and leaves a mark.
+        const string Mute = """read -r l; printf '{"jsonrpc":"2.0","id":%s,"result":{"protocolVersion":"2025-11-25","capabilities":{"tools":{}},"serverInfo":{"name":"mute","version":"1"}}}\n' "$(echo "$l" | sed 's/.*"id":\([^,}]*\).*/\1/')"; cat >/dev/null; touch $0""";
+        _manager.Register(new McpServiceDefinition { Id = "mute", DisplayName = "Mute", Command = "/bin/sh",
+            Arguments = ["-c", Mute, Path.Combine(_root, "ended")], InitializationTimeout = TimeSpan.FromSeconds(1) });
+        Assert.False(await _manager.StartAsync("mute"));
+        Assert.Contains("Start fehlgeschlagen", _manager.GetService("mute")!.LastError);
+        await WaitUntilAsync(() => File.Exists(Path.Combine(_root, "ended")));
     }
 
     [Fact]

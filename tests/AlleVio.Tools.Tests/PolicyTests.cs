@@ -94,6 +94,10 @@ public class PolicyTests
         Assert.Equal([other], policy.AllowedRoots);
         Assert.Equal(other, policy.DefaultWorkingDirectory);
         Assert.False(policy.IsInsideRoots(Root));
+        // A filesystem root holds every folder below it.
+        policy.SetAllowedRoots([Path.GetPathRoot(other)!]);
+        Assert.Equal(other, policy.DefaultWorkingDirectory);
+        Assert.True(policy.IsInsideRoots(Root));
         policy.SetAllowedRoots(["relative"]);
         Assert.Null(policy.DefaultWorkingDirectory);
     }
