@@ -70,8 +70,8 @@ public sealed partial class McpManager : IToolExecutor, IAsyncDisposable
     public async Task StopAllAsync()
     {
         // Running calls are cancelled first so they are not left waiting on services that are
-        // shutting down.
-        foreach (var (_, a) in _active) a.Cts.Cancel();
+        // shutting down; they end as cancelled, not as timed out.
+        foreach (var (id, a) in _active) { _cancelledByRequest[id] = true; a.Cts.Cancel(); }
         await Task.WhenAll(_services.Values.Select(s => s.StopAsync())).ConfigureAwait(false);
     }
 

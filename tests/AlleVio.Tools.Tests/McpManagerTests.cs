@@ -172,6 +172,12 @@ public class McpManagerTests : IAsyncLifetime
         Assert.True(await _manager.RestartAsync(McpServiceCatalog.TerminalId));
         Assert.Equal(ToolAvailability.Available, _manager.Registry.Find("terminal.run")!.Availability);
         Assert.Equal(ToolCallStatus.Success, (await RunAsync("echo hi")).Status);
+
+        // Stopping all services cancels the calls still running.
+        var call = RunAsync("sleep 20");
+        await WaitUntilAsync(() => _manager.Registry.Find("terminal.run")!.RunningCalls == 1);
+        await _manager.StopAllAsync();
+        Assert.Equal(ToolCallStatus.Cancelled, (await call).Status);
     }
 
     [Fact]
