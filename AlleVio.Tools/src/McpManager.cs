@@ -172,12 +172,12 @@ public sealed partial class McpManager : IToolExecutor, IAsyncDisposable
         if (tool is null || tool.Availability == ToolAvailability.Planned || !ToolRegistry.AcceptsWorkingDirectory(tool))
             return request;
         // A blank or whitespace-only workingDirectory counts as missing and is replaced.
-        if (request.Arguments.TryGetValue("workingDirectory", out var dir)
+        if (request.Arguments.TryGetValue(ToolPermissionPolicy.WorkingDirectoryArgument, out var dir)
             && !string.IsNullOrWhiteSpace(dir?.ToString())) return request;
         var defaultDir = Permissions.DefaultWorkingDirectory;
         if (defaultDir is null) return request;
         // The arguments are copied so the caller's dictionary is not modified.
-        var args = new Dictionary<string, object?>(request.Arguments) { ["workingDirectory"] = defaultDir };
+        var args = new Dictionary<string, object?>(request.Arguments) { [ToolPermissionPolicy.WorkingDirectoryArgument] = defaultDir };
         return request with { Arguments = args };
     }
 

@@ -79,7 +79,7 @@ public sealed partial class ToolEventLog
     private static Dictionary<string, object?> RedactKeys(IReadOnlyDictionary<string, object?> args) =>
         args.ToDictionary(
             kv => kv.Key,
-            kv => SecretKeyParts.Any(p => kv.Key.Contains(p, StringComparison.OrdinalIgnoreCase)) ? (object?)"***" : kv.Value);
+            kv => SecretKeyParts.Any(p => kv.Key.Contains(p, StringComparison.OrdinalIgnoreCase)) ? "***" : kv.Value);
 
     /// Masks recognisable secrets in a free-text string (logs, audit rows, approval dialogs).
     public static string Redact(string text)
